@@ -9,6 +9,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -60,7 +61,7 @@ namespace PelreTix
 
         // Interface mínima, fora deste método: a instalação e os caminhos da pasta sua
         // só são carregados (e pedidos pelas Assemblies) depois que o carregador existe.
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         static void Iniciar()
         {
             try
